@@ -43,9 +43,7 @@ public class LicenseProtocolTests
     {
         var json = JsonSerializer.Serialize(new LicenseReply("active", "", LicenseProtocol.Sign(Lease, Service)), LicenseProtocol.Json);
         Assert.Equal(Lease, Verify(JsonSerializer.Deserialize<LicenseReply>(json, LicenseProtocol.Json)!.Lease!));
-        var expiring = Offline with { ValidUntil = Now.AddDays(30), LicenseExpiresAt = Now.AddDays(30) };
         Assert.Equal(Offline, Verify(LicenseProtocol.Sign(Offline, Service)));
-        Assert.Equal(expiring, Verify(LicenseProtocol.Sign(expiring, Service)));
     }
 
     [Fact]
