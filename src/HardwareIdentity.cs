@@ -15,13 +15,13 @@ public static class HardwareIdentity
 
     public static string GetId()
     {
-        var smbios = GetSystemFirmwareTable(0x52534D42, 0, null, 0);
+        var size = GetSystemFirmwareTable(0x52534D42, 0, null, 0);
         // Rejects tables too small to hold the 8-byte header or larger than 1 MiB before
         // allocating.
-        if (smbios is > 8 and < 1 << 20)
+        if (size is > 8 and < 1 << 20)
         {
-            var firmware = new byte[smbios];
-            if (GetSystemFirmwareTable(0x52534D42, 0, firmware, smbios) == smbios)
+            var firmware = new byte[size];
+            if (GetSystemFirmwareTable(0x52534D42, 0, firmware, size) == size)
                 for (var offset = 8; offset + 4 <= firmware.Length; offset += 2)
                 {
                     var kind = firmware[offset];
