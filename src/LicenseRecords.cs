@@ -1,7 +1,7 @@
 namespace Hive.Licensing;
 
 /// <summary>
-/// Signature presumably covers the other fields; Timestamp and Nonce let the service reject
+/// Signature covers the other fields; Timestamp and Nonce let the service reject
 /// replays.
 /// </summary>
 public sealed record DeviceRequest(string ApplicationId, string HardwareId, string PublicKey, string DeviceName,
